@@ -332,7 +332,7 @@ namespace GarreMex.Payment.HiPay
 		{
 			try
 			{
-				var parameters = new Dictionary<string, string>();
+				var parameters = request.Parameters;
 				
 				string hash  = parameters["hash"];
 				string code  = parameters["transaction_id"];
@@ -350,6 +350,8 @@ namespace GarreMex.Payment.HiPay
 
 				if (myHash != hash)
 					throw new Exception("broken hash");
+
+				OnTransaction(new TransactionInfo { Reference = reference, TransactionId = code, State = GetTransactionStatus(StatusId) });
 			}
 			catch
 			{

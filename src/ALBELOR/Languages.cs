@@ -1,0 +1,13 @@
+namespace ALBELOR
+{
+	public enum Languages
+	{
+		English,
+		French,
+		German,
+		Spanish,
+		Italian,
+		Dutch,
+		Portuguese
+	}
+}

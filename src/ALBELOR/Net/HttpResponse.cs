@@ -1,0 +1,12 @@
+namespace ALBELOR.Net
+{
+	public class HttpResponse
+	{
+		public string Text;
+
+		public HttpResponse(string text)
+		{
+			Text = text;
+		}
+	}
+}

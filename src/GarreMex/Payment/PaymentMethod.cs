@@ -1,0 +1,7 @@
+namespace GarreMex.Payment
+{
+	public enum PaymentMethod
+	{
+		CreditCard
+	}
+}

@@ -1,0 +1,6 @@
+namespace GarreMex.Payment
+{
+	public class TransactionResult
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace GarreMex.Payment
+{
+	public enum TransactionState
+	{
+		Pending,
+		Validated,
+		Cancelled
+	}
+}
