@@ -14,7 +14,7 @@ namespace Tests
 {
 	public class ProgramTests : IClassFixture<StandIn>
 	{
-		static readonly string[] Account = ["Login=merchant", "WebSiteId=1001", "CategoryId=7", "TestMode"];
+		static readonly string[] Account = ["Login=merchant", "WebSiteId=1001", "CategoryId=7", "HashKey=hashkey", "TestMode"];
 
 		static readonly HttpClient Browser = new HttpClient(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false });
 
@@ -71,7 +71,7 @@ namespace Tests
 
 			program.WaitFor("listening");
 
-			HttpResponseMessage start = await Browser.GetAsync($"http://localhost:{port}/start?amount=12.50&language=French&description=Order%2042&invoice=INV-7");
+			HttpResponseMessage start = await Browser.GetAsync($"http://localhost:{port}/start?amount=1234.50&language=French&description=Order%2042&invoice=INV-7");
 
 			Assert.Equal(HttpStatusCode.Redirect, start.StatusCode);
 
@@ -97,13 +97,13 @@ namespace Tests
 
 			Assert.Equal("error 1 starting payment: wrong wsLogin or wsPassword", await start.Content.ReadAsStringAsync());
 
-			foreach ((string reference, string isTest, string hashed) in new[] { ("Broken", "0", "Good"), ("Broken", "1", "Broken"), ("Good", "0", "Good") })
+			foreach ((string reference, string isTest, string hashed, string key) in new[] { ("Broken", "0", "Good", "hashkey"), ("Broken", "1", "Broken", "hashkey"), ("Broken", "0", "Broken", ""), ("Good", "0", "Good", "hashkey") })
 			{
-				string hash = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes($"7EUR1.00{hashed}ok"))).ToLowerInvariant();
+				string hash = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes($"7EUR1.00{hashed}ok{key}"))).ToLowerInvariant();
 
 				var form = new StringContent($"transaction_id=7&currency=EUR&amount=1.00&status=ok&status_id=150&site_id=1001&is_test={isTest}&ref={reference}&hash={hash}", Encoding.UTF8, "application/x-www-form-urlencoded");
 
-				Assert.Equal("ok", await (await Browser.PostAsync($"http://localhost:{port}/callback", form)).Content.ReadAsStringAsync());
+				Assert.Equal(reference == "Good" ? "ok" : "broken hash", await (await Browser.PostAsync($"http://localhost:{port}/callback", form)).Content.ReadAsStringAsync());
 			}
 
 			Assert.Contains("HiPay transaction Good Pending", program.WaitFor("Pending"));

@@ -17,7 +17,7 @@ namespace Tests
 
 		public StandIn()
 		{
-			Stub = new Launched("HiPayStub.dll", new Dictionary<string, string>(), Port, "merchant", "secret", CertificateFile);
+			Stub = new Launched("HiPayStub.dll", new Dictionary<string, string>(), Port, "merchant", "secret", CertificateFile, "hashkey");
 
 			Stub.WaitFor("listening");
 		}
@@ -40,7 +40,8 @@ namespace Tests
 			var environment = new Dictionary<string, string>
 			{
 				{ "https_proxy", "http://127.0.0.1:" + Port },
-				{ "SSL_CERT_FILE", CertificateFile }
+				{ "SSL_CERT_FILE", CertificateFile },
+				{ "LC_ALL", "da_DK.UTF-8" }
 			};
 
 			if (configFile != null)

@@ -1,8 +1,10 @@
 // Stand-in for HiPay's servers, written from the gateway's calls: an HTTPS proxy that serves the account
 // and payment-v2 calls itself, inside the tunnel, with a self-signed certificate, and the payer's payment page.
+// Arguments: PORT LOGIN PASSWORD CERTFILE HASHKEY, HASHKEY being the merchant's secret that signs each callback.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -33,6 +35,8 @@ namespace HiPayStub
 
 		static string Password;
 
+		static string HashKey;
+
 		static X509Certificate2 Certificate;
 
 		static void Main(string[] args)
@@ -44,6 +48,8 @@ namespace HiPayStub
 			Password = args[2];
 
 			Certificate = CreateCertificate(args[3]);
+
+			HashKey = args[4];
 
 			var listener = new TcpListener(IPAddress.Loopback, int.Parse(Port));
 
@@ -201,6 +207,9 @@ namespace HiPayStub
 			if (fields["wsLogin"] != Login || fields["wsPassword"] != Password)
 				return "<code>1</code><description>wrong wsLogin or wsPassword</description>";
 
+			if (!decimal.TryParse(fields["amount"], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _) || !DateTime.TryParseExact(fields["executionDate"], "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+				return "<code>2</code><description>malformed amount or executionDate</description>";
+
 			string id = Guid.NewGuid().ToString("N");
 
 			Payments[id] = new Payment { Fields = fields, Test = host.StartsWith("test-") };
@@ -224,7 +233,7 @@ namespace HiPayStub
 				{ "site_id", payment.Fields["websiteId"] }
 			};
 
-			string hash = (payment.Test ? "TEST" : "") + string.Concat(new[] { "transaction_id", "currency", "amount", "ref", "status" }.Select(name => callback[name]));
+			string hash = (payment.Test ? "TEST" : "") + string.Concat(new[] { "transaction_id", "currency", "amount", "ref", "status" }.Select(name => callback[name])) + HashKey;
 
 			callback["hash"] = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(hash))).ToLowerInvariant();
 

@@ -29,6 +29,9 @@ namespace ALBELOR.Sys
 		{
 			switch (obj)
 			{
+				case null:
+					return "";
+
 				case string s:
 					return WebUtility.HtmlEncode(s);
 

@@ -13,6 +13,8 @@ namespace Payment.HiPay
 		
 		public string CategoryId ;
 
+		public string HashKey ;
+
 		public bool TestMode;
 		
 		public bool Active;
@@ -50,6 +52,7 @@ namespace Payment.HiPay
 					Password=appArgs["Password"],
 					CategoryId=appArgs["CategoryId"],
 					WebSiteId=appArgs["WebSiteId"],
+					HashKey=appArgs["HashKey"],
 					TestMode=appArgs.Exists("TestMode"),
 					Active=true,
 				};

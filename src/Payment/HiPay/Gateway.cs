@@ -59,7 +59,7 @@ namespace Payment.HiPay
 
 		public void GetAccountInfo()
 		{
-			WebClient client=new WebClient() {
+			using WebClient client=new WebClient() {
 				Credentials=new NetworkCredential(Login,Password)
 			};
 		
@@ -108,11 +108,11 @@ namespace Payment.HiPay
 				{"websiteId",WebSiteId},
 				{"categoryId",CategoryId},
 				{"currency","EUR"},
-				{"amount",info.Amount.ToString("N2",CultureInfo.InvariantCulture)}, 
+				{"amount",info.Amount.ToString("F2",CultureInfo.InvariantCulture)}, 
 				{"rating","ALL"},
 				{"locale",GetLocaleFromLanguage(info.Language)},
 				{"customerIpAddress","1.2.3.4"},
-				{"executionDate",now.ToString("yyyy-MM-ddTHH:mm:ss")},
+				{"executionDate",now.ToString("yyyy-MM-ddTHH:mm:ss",CultureInfo.InvariantCulture)},
 				{"manualCapture","0"},
 				{"description",request.IdPayment},	
 				{"urlCallback",request.CallbackUrl}, 
@@ -150,7 +150,7 @@ namespace Payment.HiPay
 
 		public string GatewayURL => TestMode ? "https://test-ws.hipay.com/" : "https://ws.hipay.com/";
 		
-		public string HashKey => null;
+		public string HashKey => Config.Default.HashKey;
 
 		static string GetTransactionCode( TransactionState state )
 		{
@@ -219,9 +219,9 @@ namespace Payment.HiPay
 				
 				if (calculatedHash!=paramHash) throw new Exception("broken hash");
 			}
-			catch
+			catch (Exception e)
 			{
-				
+				return new HttpResponse(e.Message);
 			}
 			
 			return new HttpResponse("ok");

@@ -9,6 +9,7 @@ namespace GarreMex.Payment.HiPay
 		public string Password;
 		public string WebSiteId;
 		public string CategoryId;
+		public string HashKey;
 		public bool TestMode;
 		public bool Active;
 

@@ -129,7 +129,10 @@ namespace GarreMex.Payment.HiPay
 
 		public void GetAccountInfo()
 		{
-			Trace.WriteLine(new WebClient { Credentials = new NetworkCredential(Login, Password) }.DownloadString(RestURL + "/user-account"));
+			using (WebClient client = new WebClient { Credentials = new NetworkCredential(Login, Password) })
+			{
+				Trace.WriteLine(client.DownloadString(RestURL + "/user-account"));
+			}
 
 			HttpWebRequest request = SOAPTools2.CreateRequestForUrl(RestURL + "/user-account");
 
@@ -203,11 +206,11 @@ namespace GarreMex.Payment.HiPay
 				{ "websiteId", WebSiteId },
 				{ "categoryId", CategoryId },
 				{ "currency", "EUR" },
-				{ "amount", paymentInfo.Amount.ToString("N2", CultureInfo.InvariantCulture) },
+				{ "amount", paymentInfo.Amount.ToString("F2", CultureInfo.InvariantCulture) },
 				{ "rating", "ALL" },
 				{ "locale", GetLocaleFromLanguage(language: paymentInfo.Language) },
 				{ "customerIpAddress", "1.2.3.4" },
-				{ "executionDate", now.ToString(@"yyyy-MM-ddTHH:mm:ss") },
+				{ "executionDate", now.ToString(@"yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) },
 				{ "manualCapture", "0" },
 				{ "description", request.IdPayment },
 				{ "urlCallback", request.CallbackUrl },
@@ -259,7 +262,7 @@ namespace GarreMex.Payment.HiPay
 		{
 			get
 			{
-				return null;
+				return Config.Default.HashKey;
 			}
 		}
 
@@ -353,8 +356,9 @@ namespace GarreMex.Payment.HiPay
 
 				OnTransaction(new TransactionInfo { Reference = reference, TransactionId = code, State = GetTransactionStatus(StatusId) });
 			}
-			catch
+			catch (Exception e)
 			{
+				return new HttpResponse(e.Message);
 			}
 
 			return new HttpResponse("ok");

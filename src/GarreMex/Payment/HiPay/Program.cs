@@ -21,6 +21,7 @@ namespace GarreMex.Payment.HiPay
 					Password = arguments["Password"],
 					CategoryId = arguments["CategoryId"],
 					WebSiteId = arguments["WebSiteId"],
+					HashKey = arguments["HashKey"],
 					TestMode = arguments.Exists("TestMode"),
 					Active = true
 				};
