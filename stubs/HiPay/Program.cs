@@ -176,7 +176,7 @@ namespace HiPayStub
 					return;
 				}
 
-				decimal balance = Payments.Values.Where(p => p.Paid).Sum(p => decimal.Parse(p.Fields["amount"], System.Globalization.CultureInfo.InvariantCulture));
+				decimal balance = Payments.Values.Where(p => p.Paid).Sum(p => decimal.Parse(p.Fields["amount"], CultureInfo.InvariantCulture));
 
 				Write(stream, "200 OK", "application/json", JsonSerializer.Serialize(new { login = Login, currency = "EUR", balance }));
 			}

@@ -1,4 +1,3 @@
-using ALBELOR.Net;
 using ALBELOR.Sys;
 
 namespace GarreMex.Payment.HiPay

@@ -99,7 +99,7 @@ namespace GarreMex.Payment.HiPay
 		{
 			var url = GeneratePaymentUrl(request);
 
-			System.Diagnostics.Trace.WriteLine($"{GetType().Name} {url}");
+			Trace.WriteLine($"{GetType().Name} {url}");
 
 			request.Forward(url);
 
@@ -148,7 +148,7 @@ namespace GarreMex.Payment.HiPay
 
 			request.Headers.Add("Pragma: no-cache");
 
-			using (Stream stream = ((HttpWebResponse)request.GetResponse()).GetResponseStream())
+			using (Stream stream = request.GetResponse().GetResponseStream())
 			{
 				using (StreamReader streamReader = new StreamReader(stream))
 				{

@@ -33,7 +33,7 @@ namespace GarreMex.Payment.HiPay
 
 			if (port != null)
 			{
-				GarreMex.Payment.PaymentEngine.TestListen(port, gateway);
+				PaymentEngine.TestListen(port, gateway);
 			}
 			else
 			{
