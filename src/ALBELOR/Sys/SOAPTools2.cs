@@ -101,20 +101,20 @@ namespace ALBELOR.Sys
 
 			request.ContentLength = requestData.Length;
 
-			using (Stream sw = request.GetRequestStream())
-				sw.Write(requestData, 0, requestData.Length);
+			using (Stream requestStream = request.GetRequestStream())
+				requestStream.Write(requestData, 0, requestData.Length);
 
 			using (WebResponse response = request.GetResponse())
 			{
-				using (var theResponseStream = new StreamReader(response.GetResponseStream()))
+				using (var responseReader = new StreamReader(response.GetResponseStream()))
 				{
-					string responseReadToEnd = theResponseStream.ReadToEnd();
+					string responseText = responseReader.ReadToEnd();
 
-					System.Diagnostics.Trace.WriteLine(responseReadToEnd);
+					System.Diagnostics.Trace.WriteLine(responseText);
 
 					var xmlDoc  = new XmlDocument();
 
-					xmlDoc.LoadXml(responseReadToEnd);
+					xmlDoc.LoadXml(responseText);
 
 					return xmlDoc;
 				}

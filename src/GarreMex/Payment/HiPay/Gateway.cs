@@ -197,7 +197,7 @@ namespace GarreMex.Payment.HiPay
 
 			string serviceUrl = $"{GatewayURL}soap/payment-v2";
 
-			string url = request.ReturnUrl;
+			string returnUrl = request.ReturnUrl;
 
 			var soapRequest = SOAPTools2.GetRequest(serviceUrl, "generate", new Dictionary<string, object>
 			{
@@ -214,9 +214,9 @@ namespace GarreMex.Payment.HiPay
 				{ "manualCapture", "0" },
 				{ "description", request.IdPayment },
 				{ "urlCallback", request.CallbackUrl },
-				{ "urlAccept", url },
-				{ "urlDecline", url },
-				{ "urlCancel", url },
+				{ "urlAccept", returnUrl },
+				{ "urlDecline", returnUrl },
+				{ "urlCancel", returnUrl },
 				{ "merchantReference", paymentInfo.DescriptionWithInvoiceNumber() }
 			});
 
@@ -338,14 +338,14 @@ namespace GarreMex.Payment.HiPay
 				var parameters = request.Parameters;
 				
 				string hash  = parameters["hash"];
-				string code  = parameters["transaction_id"];
+				string transactionId = parameters["transaction_id"];
 				string currency = parameters["currency"];
 				string amount = parameters["amount"];
 				string reference = parameters["ref"];
 				string status = parameters["status"];
 				bool testMode = parameters["is_test"] == "1";
 				
-				string myHash = Tools.GetMD5Hash($"{TestModeDataPrefix(testMode)}{code}{currency}{amount}{reference}{status}{HashKey}", true);
+				string myHash = Tools.GetMD5Hash($"{TestModeDataPrefix(testMode)}{transactionId}{currency}{amount}{reference}{status}{HashKey}", true);
 
 				_ = parameters["site_id"];
 				
@@ -354,7 +354,7 @@ namespace GarreMex.Payment.HiPay
 				if (myHash != hash)
 					throw new Exception("broken hash");
 
-				OnTransaction(new TransactionInfo { Reference = reference, TransactionId = code, State = GetTransactionStatus(StatusId) });
+				OnTransaction(new TransactionInfo { Reference = reference, TransactionId = transactionId, State = GetTransactionStatus(StatusId) });
 			}
 			catch (Exception e)
 			{
